@@ -362,7 +362,7 @@ public static class VirtualDisplayManager
 
         // Extend mode is tried first. The direct attach below is only used if the adapter has not
         // joined the desktop after 20 × 250 ms, which is about 5 seconds.
-        DisplayTopologyController.TryApply(DisplayTopologyController.SDC_TOPOLOGY_EXTEND, log);
+        DisplayTopologyController.TryApply(DisplayTopologyController.TopologyExtend, log);
         for (int sofort = 1; sofort <= 20; sofort++)
         {
             if (DisplayResolutionController.IsAttachedToDesktop(adapter))
@@ -410,7 +410,7 @@ public static class VirtualDisplayManager
         }
         if (!DisplayResolutionController.IsAttachedToDesktop(adapter))
         {
-            DisplayTopologyController.TryApply(DisplayTopologyController.SDC_TOPOLOGY_EXTEND, log);
+            DisplayTopologyController.TryApply(DisplayTopologyController.TopologyExtend, log);
             for (int attempt = 0; attempt < 20 && !DisplayResolutionController.IsAttachedToDesktop(adapter); attempt++)
                 await Task.Delay(250);
             if (!DisplayResolutionController.IsAttachedToDesktop(adapter))
@@ -479,7 +479,7 @@ public static class VirtualDisplayManager
         {
             case 0:
                 break;
-            case DisplayTopologyController.SDC_TOPOLOGY_EXTEND:
+            case DisplayTopologyController.TopologyExtend:
                 break;
             default:
                 DisplayTopologyController.TryApply(vor, log);

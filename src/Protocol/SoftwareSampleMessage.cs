@@ -13,3 +13,18 @@ public sealed class SoftwareSampleMessage
     [JsonPropertyName("processes")]
     public List<SoftwareProcessSample> Processes { get; init; } = new();
 }
+
+public sealed class SoftwareProcessSample
+{
+    [JsonPropertyName("name")]
+    public required string Name { get; init; }
+
+    [JsonPropertyName("pid")]
+    public int Pid { get; init; }
+
+    [JsonPropertyName("cpu_percent")]
+    public double? CpuPercent { get; init; }
+
+    [JsonPropertyName("memory_bytes")]
+    public long? MemoryBytes { get; init; }
+}

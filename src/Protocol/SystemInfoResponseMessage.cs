@@ -85,3 +85,39 @@ public sealed class SystemInfoIp
     [JsonPropertyName("address")]
     public required string Address { get; init; }
 }
+
+public sealed class SystemInfoSession
+{
+    [JsonPropertyName("user_name")]
+    public required string UserName { get; init; }
+
+    [JsonPropertyName("session_id")]
+    public int SessionId { get; init; }
+
+    [JsonPropertyName("state")]
+    public string? State { get; init; }
+}
+
+public sealed class SystemInfoDisk
+{
+    [JsonPropertyName("name")]
+    public required string Name { get; init; }
+
+    [JsonPropertyName("total_bytes")]
+    public long? TotalBytes { get; init; }
+
+    [JsonPropertyName("free_bytes")]
+    public long? FreeBytes { get; init; }
+}
+
+public sealed class SystemInfoProcess
+{
+    [JsonPropertyName("name")]
+    public required string Name { get; init; }
+
+    [JsonPropertyName("pid")]
+    public int Pid { get; init; }
+
+    [JsonPropertyName("memory_mb")]
+    public long? MemoryMb { get; init; }
+}
