@@ -14,28 +14,29 @@ public static class SecretProtector
     /// Datenwurzel: SYSTEM und Administratoren Vollzugriff, Benutzer Lesen und Ausfuehren (0755).
     /// </summary>
     public static void HardenDirectoryPermissions(string path)
-        => Prepare(path, WellKnownSidType.BuiltinUsersSid, FileSystemRights.ReadAndExecute,
-            UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
-            | UnixFileMode.GroupRead | UnixFileMode.GroupExecute
-            | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+    {
+        Directory.CreateDirectory(path);
+        if (OperatingSystem.IsWindows())
+            SetAcl(path, WellKnownSidType.BuiltinUsersSid, FileSystemRights.ReadAndExecute);
+        else
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                | UnixFileMode.GroupRead | UnixFileMode.GroupExecute
+                | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+    }
 
     /// <summary>
     /// Gemeinsamer ipc-Ordner: SYSTEM und Administratoren Vollzugriff, angemeldete Benutzer
     /// Aendern (0777), damit Dienst und Programme in einer Benutzersitzung dort Dateien tauschen.
     /// </summary>
     public static void PrepareSharedIpcDirectory(string path)
-        => Prepare(path, WellKnownSidType.AuthenticatedUserSid, FileSystemRights.Modify,
-            UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
-            | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute
-            | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute);
-
-    private static void Prepare(string path, WellKnownSidType users, FileSystemRights usersRights, UnixFileMode unixMode)
     {
         Directory.CreateDirectory(path);
         if (OperatingSystem.IsWindows())
-            SetAcl(path, users, usersRights);
+            SetAcl(path, WellKnownSidType.AuthenticatedUserSid, FileSystemRights.Modify);
         else
-            File.SetUnixFileMode(path, unixMode);
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+                | UnixFileMode.GroupRead | UnixFileMode.GroupWrite | UnixFileMode.GroupExecute
+                | UnixFileMode.OtherRead | UnixFileMode.OtherWrite | UnixFileMode.OtherExecute);
     }
 
     [SupportedOSPlatform("windows")]
