@@ -52,17 +52,10 @@ public static class LanDirectCertificateManager
                 continue;
             }
 
-            // Parses the formatted text of the extension, e.g. "IP Address=..., DNS Name=..."
-            // split on commas.
-            var segments = ext.Format(false).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            foreach (var seg in segments)
+            // IPAddress.ToString() is the form CreateCsr parses.
+            foreach (var ip in new X509SubjectAlternativeNameExtension(ext.RawData).EnumerateIPAddresses())
             {
-                var colon = seg.IndexOf(':');
-                // Requires a colon after a non-empty prefix, so entries without one are skipped.
-                if (colon > 0 && seg.StartsWith("IP Address", StringComparison.OrdinalIgnoreCase))
-                {
-                    ips.Add(seg[(colon + 1)..].Trim());
-                }
+                ips.Add(ip.ToString());
             }
         }
         return ips;

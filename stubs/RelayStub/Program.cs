@@ -83,7 +83,10 @@ namespace RelayStub
                     {
                         var result = await socket.ReceiveAsync(_buffer, stopping);
                         if (result.MessageType == WebSocketMessageType.Close)
+                        {
+                            await AnswerCloseAsync();
                             return null;
+                        }
                         message.Write(_buffer, 0, result.Count);
                         if (result.EndOfMessage)
                             return (result.MessageType, message.ToArray());
@@ -92,6 +95,20 @@ namespace RelayStub
                 catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
                 {
                     return null;
+                }
+            }
+
+            /// <summary>Beantwortet das Schliessen der Gegenseite, wie ein WebSocket-Server es tut.</summary>
+            private async Task AnswerCloseAsync()
+            {
+                await _sendLock.WaitAsync();
+                try
+                {
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, stopping);
+                }
+                finally
+                {
+                    _sendLock.Release();
                 }
             }
 

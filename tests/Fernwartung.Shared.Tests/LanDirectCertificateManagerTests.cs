@@ -5,7 +5,7 @@ namespace Fernwartung.Shared.Tests;
 
 public class LanDirectCertificateManagerTests
 {
-    private static readonly string[] Ips = ["192.168.1.20", "10.0.0.5"];
+    private static readonly string[] Ips = ["192.168.1.20", "10.0.0.5", "fe80::1"];
 
     [Fact]
     public void IssuedCertificate_StaysValidOnlyForTheSameIpsAndLongEnough()
