@@ -189,6 +189,10 @@ public static class VirtualDisplayManager
             // install.
             TrySetEnabled(false, log);
 
+            // An updated package got a new oem*.inf name; the one it replaces leaves the driver store.
+            if (!string.IsNullOrWhiteSpace(state?.OemInfName) && !string.Equals(state.OemInfName, oemInfName, StringComparison.OrdinalIgnoreCase))
+                SetupUninstallOEMInfW(state.OemInfName, 0, IntPtr.Zero);
+
             // The state file is replaced with a new object, so any remembered topology and
             // detached adapters from before are discarded.
             WriteState(new DriverState { PackageHash = hash, OemInfName = oemInfName });
@@ -334,8 +338,10 @@ public static class VirtualDisplayManager
     public static async Task<bool> TryTurnOnAsync(Action<string>? log = null)
     {
         // The topology is recorded before the device is enabled, because enabling changes the
-        // layout that is active. TryTurnOff uses this value to decide what to reapply.
-        RememberTopology(DisplayTopologyController.GetCurrentTopology());
+        // layout that is active. TryTurnOff uses this value to decide what to reapply; a value
+        // already recorded by an earlier call is the original one and stays.
+        if ((ReadState()?.TopologyBeforeTurnOn ?? 0) == 0)
+            RememberTopology(DisplayTopologyController.GetCurrentTopology());
         if (!TrySetEnabled(true, log))
             return false;
 
@@ -417,7 +423,9 @@ public static class VirtualDisplayManager
                 DisplayResolutionController.TryAttachToDesktop(adapter, log);
         }
         var detached = DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log);
-        RememberDetached(detached);
+        // Added to those already remembered: a repeated call detaches nothing new, and the earlier
+        // ones must still be reattached on turn-off.
+        RememberDetached((ReadState()?.DetachedAdapters ?? Array.Empty<string>()).Union(detached).ToArray());
         // The result is true only when at least one other display was actually detached. The final
         // attach attempt above is not checked.
         return detached.Count > 0;
@@ -445,7 +453,8 @@ public static class VirtualDisplayManager
     {
         try
         {
-            RememberDetached(DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log));
+            var detached = DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log);
+            RememberDetached((ReadState()?.DetachedAdapters ?? Array.Empty<string>()).Union(detached).ToArray());
         }
         catch (Exception ex)
         {
