@@ -97,8 +97,11 @@ public sealed class FileTransferHandler
                 try { state.Stream.Dispose(); } catch { }
             }
             // A newer pause of the same source replaces an older one; for a ZIP, that older temp
-            // file is not deleted here and only goes once the sweep or a new request for the same
-            // selection removes it.
+            // file is deleted here, since neither the sweep nor a resume could find it again.
+            if (_pausedDownloads.TryGetValue(state.SourceKey, out var older) && older.IsTempFile)
+            {
+                try { File.Delete(older.FullPath); } catch { }
+            }
             _pausedDownloads[state.SourceKey] = new PausedDownload
             {
                 FullPath = state.Stream.Name,
@@ -1103,13 +1106,15 @@ public sealed class FileTransferHandler
         }
         catch (Exception ex)
         {
-            // On a read error the transfer is dropped without a status frame to the viewer; only
-            // the log records it.
+            // On a read error the transfer is dropped and the viewer gets a failed status, as for
+            // a source that ended early below.
             _downloads.TryRemove(transferId, out _);
             CloseDownloadStream(state);
+            _statusPublisher.ClearTransferProgress();
             ResetThrottleClockIfIdle();
             _logger.LogWarning(ex,
                 "Fehler beim Lesen während Download {TransferId} - Übertragung abgebrochen.", transferId);
+            SendTransferStatus(transferId, ok: false, message: DescribeError(ex));
             return false;
         }
         // A short read of zero means the file ended before TotalBytes; continuing would loop
