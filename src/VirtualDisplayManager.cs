@@ -423,9 +423,7 @@ public static class VirtualDisplayManager
                 DisplayResolutionController.TryAttachToDesktop(adapter, log);
         }
         var detached = DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log);
-        // Added to those already remembered: a repeated call detaches nothing new, and the earlier
-        // ones must still be reattached on turn-off.
-        RememberDetached((ReadState()?.DetachedAdapters ?? Array.Empty<string>()).Union(detached).ToArray());
+        RememberAlsoDetached(detached);
         // The result is true only when at least one other display was actually detached. The final
         // attach attempt above is not checked.
         return detached.Count > 0;
@@ -453,8 +451,7 @@ public static class VirtualDisplayManager
     {
         try
         {
-            var detached = DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log);
-            RememberDetached((ReadState()?.DetachedAdapters ?? Array.Empty<string>()).Union(detached).ToArray());
+            RememberAlsoDetached(DisplayResolutionController.DetachDisplaysWithoutRealMonitor(adapter, log));
         }
         catch (Exception ex)
         {
@@ -861,6 +858,13 @@ public static class VirtualDisplayManager
         state.DetachedAdapters = next;
         WriteState(state);
     }
+
+    /// <summary>
+    /// Nimmt neu abgehaengte Anzeigen zu den schon gemerkten hinzu: ein wiederholter Aufruf haengt
+    /// nichts Neues ab, die frueheren muessen beim Ausschalten trotzdem wieder angehaengt werden.
+    /// </summary>
+    private static void RememberAlsoDetached(IReadOnlyList<string> adapters)
+        => RememberDetached((ReadState()?.DetachedAdapters ?? Array.Empty<string>()).Union(adapters).ToArray());
 
     private static void RememberTopology(uint topology)
     {
